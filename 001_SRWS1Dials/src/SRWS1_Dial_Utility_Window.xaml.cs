@@ -76,9 +76,15 @@ namespace SRWS1_Dials
 
         bool enablePaddles = true;
 
+        /// <summary>
+        /// The window starts hidden, so the notification-area icon is the way back to it.
+        /// </summary>
+        System.Windows.Forms.NotifyIcon notifyIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = "SRWS1 Dials", Visible = true };
+
         public SRWS1_Dial_Utility_Window()
         {
             InitializeComponent();
+            notifyIcon.DoubleClick += (sender, e) => MenuItem_Click_1(sender, null);
 
             // Sets up log4net from the application configuration file.
             log4net.Config.DOMConfigurator.Configure();
@@ -535,6 +541,7 @@ namespace SRWS1_Dials
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
+            notifyIcon.Dispose();
             Application.Current.Shutdown();
         }
 
