@@ -28,12 +28,13 @@ namespace vJoyConf.Tests
         [InlineData(2, 77)]
         public void PresetWritesItsDescriptorAndSize(int preset, int size)
         {
-            string device = @"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + (6 + preset);
-            Registry.LocalMachine.DeleteSubKeyTree(device, false);
+            int device = 6 + preset;
+            string path = @"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + device;
+            Registry.LocalMachine.DeleteSubKeyTree(path, false);
 
-            Assert.Equal(0, Run((6 + preset) + " " + preset));
+            Assert.Equal(0, Run(device + " " + preset));
 
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(device))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
             {
                 byte[] desc = (byte[])key.GetValue("HidReportDesctiptor");
                 Assert.Equal(size, desc.Length);
