@@ -98,7 +98,9 @@ namespace SRWS1_Dials
             if (id == 0)
             {
                 Console.WriteLine("vJoy device not found.");
-                Application.Current.MainWindow.Close();
+                // Closing only hides the window, so this exits the way Tools > Exit does.
+                MenuItem_Click(this, null);
+                return;
             }
             joystick = new vJoy();
             iReport = new vJoy.JoystickState();
@@ -187,11 +189,12 @@ namespace SRWS1_Dials
                         currentLeftButton = X;
                         logger.Info("Pressing button " + currentLeftButton + 1);
                         joystick.SetBtn(true, id, (uint)(currentLeftButton + 1));
+                        uint leftButton = (uint)(currentLeftButton + 1);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
-                           logger.Info("Releasing button " + currentLeftButton + 1);
-                           joystick.SetBtn(false, id, (uint)(currentLeftButton + 1));
+                           logger.Info("Releasing button " + leftButton);
+                           joystick.SetBtn(false, id, leftButton);
                        }
                        );
                         break;
@@ -199,7 +202,8 @@ namespace SRWS1_Dials
 
                         // The dial wraps around, so a step from 0 to 11 counts as minus and a step
                         // from 11 to 0 counts as plus. Any other change takes its direction from
-                        // the comparison. Button 1 is minus and button 2 is plus.
+                        // the comparison. Button 1 is minus and button 2 is plus. The first reading
+                        // only takes the position.
                         if (currentLeftButton == 0 && X == 11)
                         {
                             logger.Info("Pressing button 1");
@@ -226,7 +230,7 @@ namespace SRWS1_Dials
                             if (!checkLeftMinusPressed.Enabled)
                                 checkLeftMinusPressed.Start();
                         }
-                        else
+                        else if (currentLeftButton != -1)
                         {
                             logger.Info("Pressing button 2");
                             joystick.SetBtn(true, id, 2);
@@ -258,11 +262,12 @@ namespace SRWS1_Dials
                         currentCenterButton = Y;
                         logger.Info("Pressing button " + currentLeftButton + 13);
                         joystick.SetBtn(true, id, (uint)(currentCenterButton + 13));
+                        uint centerButton = (uint)(currentCenterButton + 13);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
-                           logger.Info("Pressing button " + currentLeftButton + 13);
-                           joystick.SetBtn(false, id, (uint)(currentCenterButton + 13));
+                           logger.Info("Releasing button " + centerButton);
+                           joystick.SetBtn(false, id, centerButton);
                        }
                        );
                         break;
@@ -292,7 +297,7 @@ namespace SRWS1_Dials
                                 if (!checkCenterMinusPressed.Enabled)
                                     checkCenterMinusPressed.Start();
                             }
-                            else
+                            else if (currentCenterButton != -1)
                             {
                                 logger.Info("Pressing button 14");
                                 joystick.SetBtn(true, id, 14);
@@ -340,11 +345,12 @@ namespace SRWS1_Dials
                             {
                                 logger.Info("Pressing button " + Y + 13);
                                 joystick.SetBtn(true, id, (uint)(Y + 13));
+                                uint fboxButton = (uint)(Y + 13);
                                 Task.Factory.StartNew(() =>
                                     {
                                         System.Threading.Thread.Sleep(75);
-                                        logger.Info("Releasing button " + Y + 13);
-                                        joystick.SetBtn(false, id, (uint)(Y + 13));
+                                        logger.Info("Releasing button " + fboxButton);
+                                        joystick.SetBtn(false, id, fboxButton);
                                     }
                                     );
                             }
@@ -373,11 +379,12 @@ namespace SRWS1_Dials
                         currentRightButton = Z;
                         logger.Info("Pressing button " + (currentRightButton + 25));
                         joystick.SetBtn(true, id, (uint)(currentRightButton + 25));
+                        uint rightButton = (uint)(currentRightButton + 25);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
-                           logger.Info("Releasing button " + (currentRightButton + 25));
-                           joystick.SetBtn(false, id, (uint)(currentRightButton + 25));
+                           logger.Info("Releasing button " + rightButton);
+                           joystick.SetBtn(false, id, rightButton);
                        }
                        );
                         break;
@@ -771,6 +778,7 @@ namespace SRWS1_Dials
                 // spelling included.
                 sk1.SetValue("HidReportDesctiptor", desc, RegistryValueKind.Binary);
                 sk1.SetValue("HidReportDesctiptorSize", desc.Length, RegistryValueKind.DWord);
+                sk1.Close();
             }
             catch (Exception ec)
             {
@@ -830,6 +838,7 @@ namespace SRWS1_Dials
                     descriptor = (Byte[])OpenedKey.GetValue("HidReportDesctiptor");
                     // The size is stored as a DWORD, which comes back boxed as an int.
                     currentSize = (int)OpenedKey.GetValue("HidReportDesctiptorSize");
+                    OpenedKey.Close();
                     if (currentSize == size){
                         // The descriptor counts only when every byte matches, i.e. the count of
                         // equal positions equals the stored size. The size is checked first, so

@@ -169,6 +169,7 @@ namespace vJoyConf
             // looks them up by name.
             keyId.SetValue("HidReportDesctiptor", desc);
             keyId.SetValue("HidReportDesctiptorSize", size, RegistryValueKind.DWord);
+            keyId.Close();
             // The refresh comes last so the driver reloads after both the descriptor and its size
             // are stored. The version is cast to ushort, so only its low 16 bits are passed.
             refresh_vjoy_specific((ushort)new vJoy().GetvJoyVersion());
