@@ -188,8 +188,8 @@ namespace SRWS1_Dials
                     case DialState.Button:
                         currentLeftButton = X;
                         logger.Info("Pressing button " + currentLeftButton + 1);
-                        joystick.SetBtn(true, id, (uint)(currentLeftButton + 1));
                         uint leftButton = (uint)(currentLeftButton + 1);
+                        joystick.SetBtn(true, id, leftButton);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
@@ -261,8 +261,8 @@ namespace SRWS1_Dials
                     case DialState.Button:
                         currentCenterButton = Y;
                         logger.Info("Pressing button " + currentLeftButton + 13);
-                        joystick.SetBtn(true, id, (uint)(currentCenterButton + 13));
                         uint centerButton = (uint)(currentCenterButton + 13);
+                        joystick.SetBtn(true, id, centerButton);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
@@ -344,8 +344,8 @@ namespace SRWS1_Dials
                             else if (Y >= 1 && Y <= 9)
                             {
                                 logger.Info("Pressing button " + Y + 13);
-                                joystick.SetBtn(true, id, (uint)(Y + 13));
                                 uint fboxButton = (uint)(Y + 13);
+                                joystick.SetBtn(true, id, fboxButton);
                                 Task.Factory.StartNew(() =>
                                     {
                                         System.Threading.Thread.Sleep(75);
@@ -378,8 +378,8 @@ namespace SRWS1_Dials
                     case DialState.Button:
                         currentRightButton = Z;
                         logger.Info("Pressing button " + (currentRightButton + 25));
-                        joystick.SetBtn(true, id, (uint)(currentRightButton + 25));
                         uint rightButton = (uint)(currentRightButton + 25);
+                        joystick.SetBtn(true, id, rightButton);
                         Task.Factory.StartNew(() =>
                        {
                            System.Threading.Thread.Sleep(75);
