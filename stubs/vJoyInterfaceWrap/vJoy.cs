@@ -1,5 +1,5 @@
 // Stand-in for vJoy's managed wrapper: one plain enabled device with only the members that
-// 001_SRWS1Dials and 002_vJoyConf call. On Windows vJoy's own SDK file takes its place.
+// SRWS1_Dials and vJoyConf call. On Windows vJoy's own SDK file takes its place.
 namespace vJoyInterfaceWrap
 {
     public enum VjdStat

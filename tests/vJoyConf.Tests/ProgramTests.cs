@@ -12,7 +12,7 @@ namespace vJoyConf.Tests
     public class ProgramTests
     {
         static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "..", "002_vJoyConf", "bin", "Debug", "net48", "vJoyConf.exe"));
+            "..", "..", "..", "..", "..", "vJoyConf", "bin", "Debug", "net48", "vJoyConf.exe"));
 
         static int Run(string arguments)
         {
