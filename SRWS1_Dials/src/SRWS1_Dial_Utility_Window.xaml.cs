@@ -84,7 +84,7 @@ namespace SRWS1_Dials
         public SRWS1_Dial_Utility_Window()
         {
             InitializeComponent();
-            notifyIcon.DoubleClick += (sender, e) => MenuItem_Click_1(sender, null);
+            notifyIcon.DoubleClick += (sender, e) => ShowMenuItem_Click(sender, null);
 
             // Sets up log4net from the application configuration file.
             log4net.Config.DOMConfigurator.Configure();
@@ -99,7 +99,7 @@ namespace SRWS1_Dials
             {
                 Console.WriteLine("vJoy device not found.");
                 // Closing only hides the window, so this exits the way Tools > Exit does.
-                MenuItem_Click(this, null);
+                ExitMenuItem_Click(this, null);
                 return;
             }
             joystick = new vJoy();
@@ -546,13 +546,13 @@ namespace SRWS1_Dials
             SetAxes();
         }
 
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
         {
             notifyIcon.Dispose();
             Application.Current.Shutdown();
         }
 
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void ShowMenuItem_Click(object sender, RoutedEventArgs e)
         {
             this.Show();
             this.WindowState = System.Windows.WindowState.Normal;
@@ -726,7 +726,7 @@ namespace SRWS1_Dials
             Properties.Settings.Default.Save();
         }
 
-        private void MenuItem_Click_2(object sender, RoutedEventArgs e)
+        private void AboutMenuItem_Click(object sender, RoutedEventArgs e)
         {
             new AboutWindow() { Owner = this }.ShowDialog();
         }
@@ -740,7 +740,7 @@ namespace SRWS1_Dials
                 handler(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        private void MenuItem_Click_3(object sender, RoutedEventArgs e)
+        private void UpdateControllerConfigMenuItem_Click(object sender, RoutedEventArgs e)
         {
             // Writing under HKEY_LOCAL_MACHINE needs administrator rights, so the write is refused
             // up front without them.
