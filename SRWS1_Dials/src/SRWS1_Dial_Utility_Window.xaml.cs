@@ -620,8 +620,8 @@ namespace SRWS1_Dials
         {
             // The mode is chosen by the Header text, so the case labels must match the headers in
             // the XAML exactly.
-            var tag = ((MenuItem)sender).Header.ToString();
-            switch (tag)
+            var header = ((MenuItem)sender).Header.ToString();
+            switch (header)
             {
                 case "As Axis":
                     leftDialState = DialState.Axis;
@@ -651,8 +651,8 @@ namespace SRWS1_Dials
         }
         private void CenterDialMenuChecked(object sender, RoutedEventArgs e)
         {
-            var tag = ((MenuItem)sender).Header.ToString();
-            switch (tag)
+            var header = ((MenuItem)sender).Header.ToString();
+            switch (header)
             {
                 case "As Axis":
                     centerDialState = DialState.Axis;
@@ -688,8 +688,8 @@ namespace SRWS1_Dials
         }
         private void RightDialMenuChecked(object sender, RoutedEventArgs e)
         {
-            var tag = ((MenuItem)sender).Header.ToString();
-            switch (tag)
+            var header = ((MenuItem)sender).Header.ToString();
+            switch (header)
             {
                 case "As Axis":
                     rightDialState = DialState.Axis;
@@ -708,8 +708,8 @@ namespace SRWS1_Dials
 
         private void PaddlesMenuChecked(object sender, RoutedEventArgs e)
         {
-            var tag = ((MenuItem)sender).Header.ToString();
-            switch (tag)
+            var header = ((MenuItem)sender).Header.ToString();
+            switch (header)
             {
                 case "Enable":
                     enablePaddles = true;
