@@ -821,9 +821,8 @@ namespace SRWS1_Dials
 0x19, 0x01, 0x29, 0x1C, 0x75, 0x01, 0x95, 0x1C, 
 0x81, 0x02, 0x75, 0x04, 0x95, 0x01, 0x81, 0x01, 
 0xC0 };
-            // This must stay equal to the length of expectedDesc. A device whose stored size
-            // differs is skipped without its bytes being compared.
-            int size = 83;
+            // A device whose stored size differs is skipped without its bytes being compared.
+            int size = expectedDesc.Length;
             RegistryKey BaseKey = Registry.LocalMachine;
             // Checks Device01 to Device08 and returns the first match. Keeping a below 9 keeps it
             // to one digit, so the "0" prefix builds the right key name.

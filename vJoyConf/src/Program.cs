@@ -87,9 +87,7 @@ namespace vJoyConf
                                              0x95, 0x01,                    //   REPORT_COUNT (1)
                                              0x81, 0x01,                    //   INPUT (Cnst,Ary,Abs)
                                              0xc0};                         // END_COLLECTION
-                            // 83 is the byte count of this array. It must be updated with every
-                            // edit to the descriptor.
-                            CreatevJoyDevice(device, desc, 83);
+                            CreatevJoyDevice(device, desc, desc.Length);
                         }
                         break;
                     case 2:
@@ -136,8 +134,7 @@ namespace vJoyConf
                                             0x95, 0x01,                    //   REPORT_COUNT (1)
                                             0x81, 0x01,                    //   INPUT (Cnst,Ary,Abs)
                                             0xc0};                         // END_COLLECTION
-                            // 77 is the byte count of this array and must track it.
-                            CreatevJoyDevice(device, desc, 77);
+                            CreatevJoyDevice(device, desc, desc.Length);
                         }
                         break;
                 }
