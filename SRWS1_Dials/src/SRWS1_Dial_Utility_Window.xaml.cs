@@ -132,7 +132,6 @@ namespace SRWS1_Dials
                     logger.ErrorFormat("vJoy Device {0} general error. Cannot continue", id);
                     return;
             }
-            ;
 
             // Check which axes are supported
             bool AxisX = joystick.GetVJDAxisExist(id, HID_USAGES.HID_USAGE_X);
@@ -501,7 +500,7 @@ namespace SRWS1_Dials
             {
                 System.Threading.Thread.Sleep(25);
                 logger.Info("Pressing button 14");
-                joystick.SetBtn(true, id, (uint)14);
+                joystick.SetBtn(true, id, 14);
             }
         }
 
@@ -511,9 +510,8 @@ namespace SRWS1_Dials
         /// </summary>
         void updateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            INPUTS inputs = new INPUTS();
             // get inputs from control box
-            DisplayInputs(out inputs);
+            DisplayInputs(out INPUTS inputs);
 
             X = inputs.dial_l;
             Y = inputs.dial_c;
@@ -752,10 +750,9 @@ namespace SRWS1_Dials
 
             try
             {
-                RegistryKey rk = Registry.LocalMachine;
                 // CreateSubKey opens the key or creates it, so the config always lands on vJoy
                 // device 1.
-                RegistryKey sk1 = rk.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device01");
+                RegistryKey sk1 = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device01");
 
                 // Must stay byte-for-byte identical to expectedDesc in SRWS1VJoyDeviceAvaliable.
                 // Otherwise the device written here is never found at startup and the program gets
@@ -823,20 +820,16 @@ namespace SRWS1_Dials
 0xC0 };
             // A device whose stored size differs is skipped without its bytes being compared.
             int size = expectedDesc.Length;
-            RegistryKey BaseKey = Registry.LocalMachine;
             // Checks Device01 to Device08 and returns the first match. Keeping a below 9 keeps it
             // to one digit, so the "0" prefix builds the right key name.
             for (uint a = 1; a < 9; a++)
             {
-                RegistryKey OpenedKey;
-                Byte[] descriptor;
-                int currentSize;
-                OpenedKey = BaseKey.OpenSubKey("SYSTEM\\CurrentControlSet\\services\\vjoy\\Parameters\\Device" + "0" + a);
-                if (!(OpenedKey == null))
+                RegistryKey OpenedKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\services\\vjoy\\Parameters\\Device" + "0" + a);
+                if (OpenedKey != null)
                 {
-                    descriptor = (Byte[])OpenedKey.GetValue("HidReportDesctiptor");
+                    Byte[] descriptor = (Byte[])OpenedKey.GetValue("HidReportDesctiptor");
                     // The size is stored as a DWORD, which comes back boxed as an int.
-                    currentSize = (int)OpenedKey.GetValue("HidReportDesctiptorSize");
+                    int currentSize = (int)OpenedKey.GetValue("HidReportDesctiptorSize");
                     OpenedKey.Close();
                     if (currentSize == size){
                         // The descriptor counts only when every byte matches, i.e. the count of
