@@ -752,7 +752,7 @@ namespace SRWS1_Dials
             {
                 // CreateSubKey opens the key or creates it, so the config always lands on vJoy
                 // device 1.
-                RegistryKey sk1 = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device01");
+                RegistryKey deviceKey = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device01");
 
                 // Must stay byte-for-byte identical to expectedDesc in SRWS1VJoyDeviceAvaliable.
                 // Otherwise the device written here is never found at startup and the program gets
@@ -773,9 +773,9 @@ namespace SRWS1_Dials
 0xC0};
                 // The value names must match the ones read in SRWS1VJoyDeviceAvaliable exactly,
                 // spelling included.
-                sk1.SetValue("HidReportDesctiptor", desc, RegistryValueKind.Binary);
-                sk1.SetValue("HidReportDesctiptorSize", desc.Length, RegistryValueKind.DWord);
-                sk1.Close();
+                deviceKey.SetValue("HidReportDesctiptor", desc, RegistryValueKind.Binary);
+                deviceKey.SetValue("HidReportDesctiptorSize", desc.Length, RegistryValueKind.DWord);
+                deviceKey.Close();
             }
             catch (Exception ec)
             {

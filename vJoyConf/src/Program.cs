@@ -158,15 +158,15 @@ namespace vJoyConf
             RegistryKey localMachine = Registry.LocalMachine;
             // The key name is "Device0" followed by the number as text, so device 3 maps to
             // Device03 and device 12 to Device012. The number is not range-checked.
-            RegistryKey keyId = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + device.ToString(), true);
-            if (keyId == null)
-                keyId = localMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + device.ToString());
+            RegistryKey deviceKey = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + device.ToString(), true);
+            if (deviceKey == null)
+                deviceKey = localMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\vjoy\Parameters\Device0" + device.ToString());
 
             // The value names are used exactly as spelled here, and the reader of these values
             // looks them up by name.
-            keyId.SetValue("HidReportDesctiptor", desc);
-            keyId.SetValue("HidReportDesctiptorSize", size, RegistryValueKind.DWord);
-            keyId.Close();
+            deviceKey.SetValue("HidReportDesctiptor", desc);
+            deviceKey.SetValue("HidReportDesctiptorSize", size, RegistryValueKind.DWord);
+            deviceKey.Close();
             // The refresh comes last so the driver reloads after both the descriptor and its size
             // are stored. The version is cast to ushort, so only its low 16 bits are passed.
             refresh_vjoy_specific((ushort)new vJoy().GetvJoyVersion());
